@@ -1,0 +1,18 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+
+namespace NextImageOCR;
+
+internal static class MainWindowHelpers
+{
+    public static async Task<Windows.Graphics.Imaging.SoftwareBitmap> ConvertBitmapToSoftwareBitmap(System.Drawing.Bitmap bitmap)
+    {
+        using var stream = new Windows.Storage.Streams.InMemoryRandomAccessStream();
+        // BMP is lossless, so pixels reach the decoder unchanged.
+        bitmap.Save(stream.AsStream(), System.Drawing.Imaging.ImageFormat.Bmp);
+        var decoder = await Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(stream);
+        // Awaited before returning so decoding finishes while the stream is still open.
+        return await decoder.GetSoftwareBitmapAsync();
+    }
+}
