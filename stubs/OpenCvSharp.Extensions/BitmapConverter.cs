@@ -14,11 +14,12 @@ namespace OpenCvSharp.Extensions
     {
         public static Bitmap ToBitmap(this Mat src)
         {
+            MatType type = src.Type();
             PixelFormat format;
-            if (src.Type() == MatType.CV_8UC1) format = PixelFormat.Format8bppIndexed;
-            else if (src.Type() == MatType.CV_8UC3) format = PixelFormat.Format24bppRgb;
-            else if (src.Type() == MatType.CV_8UC4) format = PixelFormat.Format32bppArgb;
-            else throw new ArgumentException("Mat の型 " + src.Type() + " は Bitmap に変換できません。");
+            if (type == MatType.CV_8UC1) format = PixelFormat.Format8bppIndexed;
+            else if (type == MatType.CV_8UC3) format = PixelFormat.Format24bppRgb;
+            else if (type == MatType.CV_8UC4) format = PixelFormat.Format32bppArgb;
+            else throw new ArgumentException("Mat の型 " + type + " は Bitmap に変換できません。");
 
             int width = src.Width, height = src.Height;
             var bitmap = new Bitmap(width, height, format);
@@ -56,13 +57,14 @@ namespace OpenCvSharp.Extensions
             else if (src.PixelFormat == PixelFormat.Format32bppArgb) type = MatType.CV_8UC4;
             else throw new ArgumentException("Bitmap の形式 " + src.PixelFormat + " は Mat に変換できません。");
 
-            var mat = new Mat(src.Height, src.Width, type);
+            int width = src.Width, height = src.Height;
+            var mat = new Mat(height, width, type);
             BitmapData data = src.LockBits(
-                new Rectangle(0, 0, src.Width, src.Height), ImageLockMode.ReadOnly, src.PixelFormat);
+                new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, src.PixelFormat);
             try
             {
-                var row = new byte[src.Width * mat.Channels()];
-                for (int y = 0; y < src.Height; y++)
+                var row = new byte[width * mat.Channels()];
+                for (int y = 0; y < height; y++)
                 {
                     Marshal.Copy(data.Scan0 + y * data.Stride, row, 0, row.Length);
                     Marshal.Copy(row, 0, mat.Ptr(y), row.Length);
