@@ -144,6 +144,7 @@ public partial class MainWindow : Window
                         // the GDI+ based edits below produce.
                         bmp = cvImage.ToBitmap();
                         currentImage = bmp.ToMat();
+                        grayscaleFlag = false;
                         DrawImage(bmp);
                     }
                     catch (Exception ex2)
@@ -188,7 +189,7 @@ public partial class MainWindow : Window
         saveFileDialog.DefaultExt = "bmp";
         saveFileDialog.Filter = "bmp(*.bmp)|*.bmp";
         if (!saveFileDialog.ShowDialog() == true) return;
-        BitmapConverter.ToBitmap(currentImage).Save(saveFileDialog.FileName);
+        BitmapConverter.ToBitmap(currentImage).Save(saveFileDialog.FileName, System.Drawing.Imaging.ImageFormat.Bmp);
 
         MessageBox.Show("保存しました。", "画像の保存");
     }
@@ -200,7 +201,9 @@ public partial class MainWindow : Window
         bmp = BitmapConverter.ToBitmap(currentImage);
         // The result is written back into currentImage as a single-channel Mat. Every later step
         // works on that one-channel image.
-        Cv2.CvtColor(BitmapConverter.ToMat(bmp), currentImage, ColorConversion.BGR2GRAY);
+        // An image that already has one channel is grey and is left as it is.
+        if (currentImage.Channels() != 1)
+            Cv2.CvtColor(BitmapConverter.ToMat(bmp), currentImage, ColorConversion.BGR2GRAY);
 
         bmp = BitmapConverter.ToBitmap(currentImage);
         DrawImage(bmp);
@@ -217,7 +220,7 @@ public partial class MainWindow : Window
         var dstc = new Mat();
 
         // Binarization is only offered after grayscale. Otsu thresholding needs one channel, and
-        // this flag is the only gate; it is never reset.
+        // this flag is the only gate; opening an image resets it.
         if (!grayscaleFlag)
         {
             MessageBox.Show("グレースケール画像のみが二値化可能です。", "エラー");
@@ -245,9 +248,9 @@ public partial class MainWindow : Window
         // The canvas keeps the source size and the rotation pivots on the top-left corner, so the
         // far corners are cut off and uncovered areas stay empty. Each click resamples the
         // previous result, so repeated small steps add up.
-        var canvas = new Bitmap(currentImage.Width, currentImage.Height);
+        using var canvas = new Bitmap(currentImage.Width, currentImage.Height);
         bmp = BitmapConverter.ToBitmap(currentImage);
-        var g = Graphics.FromImage(canvas);
+        using var g = Graphics.FromImage(canvas);
         g.ResetTransform();
         g.RotateTransform(-0.1f);
         g.DrawImage(bmp, new Rectangle(0, 0, currentImage.Width, currentImage.Height));
@@ -262,9 +265,9 @@ public partial class MainWindow : Window
     {
         if (currentImage == null) return;
 
-        var canvas = new Bitmap(currentImage.Width, currentImage.Height);
+        using var canvas = new Bitmap(currentImage.Width, currentImage.Height);
         bmp = BitmapConverter.ToBitmap(currentImage);
-        var g = Graphics.FromImage(canvas);
+        using var g = Graphics.FromImage(canvas);
         g.ResetTransform();
         g.RotateTransform(0.1f);
         g.DrawImage(bmp, new Rectangle(0, 0, currentImage.Width, currentImage.Height));
@@ -279,9 +282,9 @@ public partial class MainWindow : Window
     {
         if (currentImage == null) return;
 
-        var canvas = new Bitmap(currentImage.Width, currentImage.Height);
+        using var canvas = new Bitmap(currentImage.Width, currentImage.Height);
         bmp = BitmapConverter.ToBitmap(currentImage);
-        var g = Graphics.FromImage(canvas);
+        using var g = Graphics.FromImage(canvas);
         g.ResetTransform();
         g.RotateTransform(-1.0f);
         g.DrawImage(bmp, new Rectangle(0, 0, currentImage.Width, currentImage.Height));
@@ -296,9 +299,9 @@ public partial class MainWindow : Window
     {
         if (currentImage == null) return;
 
-        var canvas = new Bitmap(currentImage.Width, currentImage.Height);
+        using var canvas = new Bitmap(currentImage.Width, currentImage.Height);
         bmp = BitmapConverter.ToBitmap(currentImage);
-        var g = Graphics.FromImage(canvas);
+        using var g = Graphics.FromImage(canvas);
         g.ResetTransform();
         g.RotateTransform(1.0f);
         g.DrawImage(bmp, new Rectangle(0, 0, currentImage.Width, currentImage.Height));
@@ -314,9 +317,9 @@ public partial class MainWindow : Window
         if (currentImage == null) return;
 
         // Width and height are swapped for a quarter turn, for example 400x300 becomes 300x400.
-        var canvas = new Bitmap(currentImage.Height, currentImage.Width);
+        using var canvas = new Bitmap(currentImage.Height, currentImage.Width);
         bmp = BitmapConverter.ToBitmap(currentImage);
-        var g = Graphics.FromImage(canvas);
+        using var g = Graphics.FromImage(canvas);
         // After moving the origin down by the canvas height (the source width W), a -90 degree
         // rotation maps (x, y) to (y, W - x), which places the image exactly inside the canvas.
         g.TranslateTransform(0.0f, canvas.Height);
@@ -334,9 +337,9 @@ public partial class MainWindow : Window
         if (currentImage == null) return;
 
 
-        var canvas = new Bitmap(currentImage.Height, currentImage.Width);
+        using var canvas = new Bitmap(currentImage.Height, currentImage.Width);
         bmp = BitmapConverter.ToBitmap(currentImage);
-        var g = Graphics.FromImage(canvas);
+        using var g = Graphics.FromImage(canvas);
         // After moving the origin right by the canvas width (the source height H), a 90 degree
         // rotation maps (x, y) to (H - y, x).
         g.TranslateTransform(canvas.Width, 0.0f);
@@ -565,14 +568,18 @@ public partial class MainWindow : Window
         aboutWindow.ShowDialog();
     }
 
+    [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+    private static extern bool DeleteObject(IntPtr hObject);
+
     private void DrawImage(Bitmap bmp)
     {
         // The size is truncated to whole pixels, so a 333-pixel width at 0.5 becomes 166.
-        var canvas = new Bitmap((int)(bmp.Width * dScale), (int)(bmp.Height * dScale));
-        var g = Graphics.FromImage(canvas);
+        using var canvas = new Bitmap((int)(bmp.Width * dScale), (int)(bmp.Height * dScale));
+        using var g = Graphics.FromImage(canvas);
         g.DrawImage(bmp, 0, 0, (int)(bmp.Width * dScale), (int)(bmp.Height * dScale));
 
-        // GetHbitmap creates a GDI bitmap handle, which WPF copies into an image source.
+        // GetHbitmap creates a GDI bitmap handle, which WPF copies into an image source; the handle
+        // is then deleted.
         var hBitmap = canvas.GetHbitmap();
 
         var imageSource = Imaging.CreateBitmapSourceFromHBitmap(
@@ -580,6 +587,7 @@ public partial class MainWindow : Window
             IntPtr.Zero,
             Int32Rect.Empty,
             BitmapSizeOptions.FromEmptyOptions());
+        DeleteObject(hBitmap);
 
         Image.Source = imageSource;
     }

@@ -10,7 +10,12 @@ internal static class MainWindowHelpers
     {
         using var stream = new Windows.Storage.Streams.InMemoryRandomAccessStream();
         // BMP is lossless, so pixels reach the decoder unchanged.
-        bitmap.Save(stream.AsStream(), System.Drawing.Imaging.ImageFormat.Bmp);
+        var netStream = stream.AsStream();
+        bitmap.Save(netStream, System.Drawing.Imaging.ImageFormat.Bmp);
+        // Saving leaves the stream at its end; flush the adapter and rewind so the decoder reads
+        // the image from the start.
+        netStream.Flush();
+        stream.Seek(0);
         var decoder = await Windows.Graphics.Imaging.BitmapDecoder.CreateAsync(stream);
         // Awaited before returning so decoding finishes while the stream is still open.
         return await decoder.GetSoftwareBitmapAsync();
