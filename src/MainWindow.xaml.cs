@@ -53,7 +53,7 @@ public partial class MainWindow : Window
                 RowTop.Height
                     = new GridLength(Properties.Settings.Default.GridSplitterPos, GridUnitType.Pixel);
             //ダークテーマ
-            if ( Properties.Settings.Default.DarkTheme == true)
+            if (Properties.Settings.Default.DarkTheme)
         {
             // Setting IsChecked raises DarkTheme_Checked, which applies the theme as well, so the
             // theme is applied twice here.
@@ -130,8 +130,8 @@ public partial class MainWindow : Window
             if (openFileDialog.FileName != "")
             {
                 // The extension is lowercased so that ".JPG" and ".jpg" are both accepted.
-                var ex = Path.GetExtension(openFileDialog.FileName).ToLower();
-                if (ex == ".jpg" | ex == ".png" | ex == ".bmp")
+                var extension = Path.GetExtension(openFileDialog.FileName).ToLower();
+                if (extension == ".jpg" || extension == ".png" || extension == ".bmp")
                     try
                     {
                         FileName = openFileDialog.FileName;
@@ -147,9 +147,9 @@ public partial class MainWindow : Window
                         grayscaleFlag = false;
                         DrawImage(bmp);
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        MessageBox.Show(ex2.Message, "エラー");
+                        MessageBox.Show(ex.Message, "エラー");
                     }
             }
     }
@@ -170,11 +170,10 @@ public partial class MainWindow : Window
         // false, and negating it makes the test true.
         if (!saveFileDialog.ShowDialog() == true) return;
 
-        var sw2 = new StreamWriter(saveFileDialog.FileName);
-        var strResult = Result.Text;
+        var writer = new StreamWriter(saveFileDialog.FileName);
         // WriteLine adds one line break after the recognized text.
-        sw2.WriteLine(strResult);
-        sw2.Close();
+        writer.WriteLine(Result.Text);
+        writer.Close();
 
         MessageBox.Show("保存しました。", "認識結果の保存");
     }
@@ -371,10 +370,10 @@ public partial class MainWindow : Window
                 return null;
             }
         }
-        catch (Exception E)
+        catch (Exception ex)
         {
             MessageBox.Show(
-                "OCRエンジンの初期化でエラーが発生しました。" + E.Message.ToString(),
+                "OCRエンジンの初期化でエラーが発生しました。" + ex.Message,
                 "OCRエラー");
             return null;
         }
@@ -384,10 +383,10 @@ public partial class MainWindow : Window
         {
             softwareBitmap = await MainWindowHelpers.ConvertBitmapToSoftwareBitmap(bmp);
         }
-        catch (Exception E)
+        catch (Exception ex)
         {
             MessageBox.Show(
-                "ソフトウェアビットマップの取得でエラーが発生しました。" + E.Message.ToString(),
+                "ソフトウェアビットマップの取得でエラーが発生しました。" + ex.Message,
                 "OCRエラー");
             return null;
         }
@@ -396,10 +395,10 @@ public partial class MainWindow : Window
         {
             return await ocrEngine.RecognizeAsync(softwareBitmap);
         }
-        catch (Exception E)
+        catch (Exception ex)
         {
             MessageBox.Show(
-                "OCRでエラーが発生しました。" + E.Message.ToString(),
+                "OCRでエラーが発生しました。" + ex.Message,
                 "OCRエラー");
             return null;
         }
@@ -431,8 +430,7 @@ public partial class MainWindow : Window
     private async void ocrEnglish_click(object sender, RoutedEventArgs e)
     {
         if (currentImage == null) return;
-        var src = currentImage.Clone();
-        bmp = BitmapConverter.ToBitmap(src);
+        bmp = BitmapConverter.ToBitmap(currentImage);
 
 
         var result = TesseractOcrProcess(bmp, "eng");
@@ -449,14 +447,13 @@ public partial class MainWindow : Window
     private async void MsOcrEnglish_click(object sender, RoutedEventArgs e)
     {
         if (currentImage == null) return;
-        var src = currentImage.Clone();
-        bmp = BitmapConverter.ToBitmap(src);
+        bmp = BitmapConverter.ToBitmap(currentImage);
 
         var ocrResult = await Ocr(bmp, "en");
         if (ocrResult == null) return;
         // Each recognized line is appended with its own line break, keeping earlier results in
         // place.
-        foreach (var OcrLine in ocrResult.Lines) Result.Text += OcrLine.Text + "\n";
+        foreach (var line in ocrResult.Lines) Result.Text += line.Text + "\n";
         MessageBox.Show(
             "認識が完了しました。",
             "完了");
@@ -465,8 +462,7 @@ public partial class MainWindow : Window
     private async void ocrJapanese_click(object sender, RoutedEventArgs e)
     {
         if (currentImage == null) return;
-        var src = currentImage.Clone();
-        bmp = BitmapConverter.ToBitmap(src);
+        bmp = BitmapConverter.ToBitmap(currentImage);
 
 
         var result = TesseractOcrProcess(bmp, "jpn");
@@ -481,12 +477,11 @@ public partial class MainWindow : Window
     private async void MsOcrJapanese_click(object sender, RoutedEventArgs e)
     {
         if (currentImage == null) return;
-        var src = currentImage.Clone();
-        bmp = BitmapConverter.ToBitmap(src);
+        bmp = BitmapConverter.ToBitmap(currentImage);
 
         var ocrResult = await Ocr(bmp, "ja");
         if (ocrResult == null) return;
-        foreach (var OcrLine in ocrResult.Lines) Result.Text += OcrLine.Text + "\n";
+        foreach (var line in ocrResult.Lines) Result.Text += line.Text + "\n";
         MessageBox.Show(
             "認識が完了しました。",
             "完了");
