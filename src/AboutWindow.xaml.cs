@@ -22,7 +22,7 @@ namespace NextImageOCR
             // in, and if it were null this line would throw first.
             Console.WriteLine("バージョン: " + version!.ToString());
 
-            textVersion.Text = version!.ToString();
+            textVersion.Text = version.ToString();
 
             // Any attribute missing from the assembly leaves its text block empty; nothing falls
             // back to a default.

@@ -15,7 +15,6 @@ using Windows.Media.Ocr;
 using Tesseract;
 using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;
-using ColorConversion = OpenCvSharp.ColorConversionCodes;
 using Rectangle = System.Drawing.Rectangle;
 using Window = System.Windows.Window;
 
@@ -202,7 +201,7 @@ public partial class MainWindow : Window
         // works on that one-channel image.
         // An image that already has one channel is grey and is left as it is.
         if (currentImage.Channels() != 1)
-            Cv2.CvtColor(BitmapConverter.ToMat(bmp), currentImage, ColorConversion.BGR2GRAY);
+            Cv2.CvtColor(BitmapConverter.ToMat(bmp), currentImage, ColorConversionCodes.BGR2GRAY);
 
         bmp = BitmapConverter.ToBitmap(currentImage);
         DrawImage(bmp);
@@ -233,7 +232,7 @@ public partial class MainWindow : Window
             currentImage = dst.Clone();
             // Only the displayed copy is expanded to three channels; currentImage stays
             // single-channel.
-            Cv2.CvtColor(dst, dstc, ColorConversion.GRAY2BGR);
+            Cv2.CvtColor(dst, dstc, ColorConversionCodes.GRAY2BGR);
             bmp = BitmapConverter.ToBitmap(dstc);
         }
 
